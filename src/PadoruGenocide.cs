@@ -134,6 +134,14 @@ namespace PadoruGenocide {
                 if(self.name == "PadoruBody") orig.Invoke(self);
             }
         }
+        private void CharacterBody_UpdateSingleTemporaryVisualEffect(On.RoR2.CharacterBody.orig_UpdateSingleTemporaryVisualEffect orig, CharacterBody self, ref TemporaryVisualEffect tempEffect, string resourceString, float effectRadius, bool active, string childLocatorOverride) {
+            orig.Invoke(self, ref tempEffect, resourceString, effectRadius, active, childLocatorOverride);
+            PadoruController pController = self.gameObject.GetComponent<PadoruController>();
+            // While the figure is shown, the effect follows the figure instead of the hidden host.
+            if(tempEffect && pController && pController.active && pController.padoruObject) {
+                tempEffect.parentTransform = pController.padoruObject.transform;
+            }
+        }
         private void SuppressCorpse(On.RoR2.ModelLocator.orig_OnDestroy orig, ModelLocator self) {
             // Forcing preserveModel off means no corpse model is kept when the locator is
             // destroyed. The ragdoll figure takes its place.
@@ -365,9 +373,10 @@ namespace PadoruGenocide {
                 try{
                     characterBody = GetComponent<CharacterBody>();
                     teamIndex = GetComponent<TeamComponent>().teamIndex;
-                    // Any missing component throws here and the catch turns the controller off, so
-                    // bodies without a master, AI or model never get a figure.
+                    // A missing master or model throws here and the catch turns the controller off,
+                    // and a missing AI turns it off too, so such bodies never get a figure.
                     hostAI = characterBody.master.GetComponentInChildren<BaseAI>();
+                    if(!hostAI) active = false;
                     hostValidRendererInfos = InitializeValidRendererInfos(characterBody.gameObject.GetComponentInChildren<CharacterModel>().baseRendererInfos);
                     prevPos = characterBody.transform.position;
 
