@@ -130,7 +130,7 @@ public static class Host {
                 foes[0].healthComponent.health = 0f;
                 Console.WriteLine($"{Time.time:0.00}s: {foes[0].name} is killed");
             }
-            if(frame > 100 && frame <= 200 && frame % 10 == 0) Console.WriteLine($"{Time.time:0.00}s: the killed figure's height {killed.transform.position.y:0.00}");
+            if(frame > 100 && frame <= 250 && frame % 10 == 0) Console.WriteLine($"{Time.time:0.00}s: the killed figure's height {killed.transform.position.y:0.00}");
             if(frame == 150) {
                 Object.Destroy(foes[0].gameObject);
                 Console.WriteLine($"{Time.time:0.00}s: the dead body is removed; {(foes[0].GetComponent<ModelLocator>().modelTransform ? "a corpse stayed" : "no corpse stayed")}");

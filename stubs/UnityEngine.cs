@@ -14,7 +14,6 @@ namespace UnityEngine {
         internal bool destroyed;
         public virtual string name { get; set; }
         public static implicit operator bool(Object o) => o != null && !o.destroyed;
-        public override string ToString() => name;
 
         public static GameObject Instantiate(GameObject original, Transform parent) {
             GameObject c = Copy(original, original.name + "(Clone)");
