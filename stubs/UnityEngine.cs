@@ -40,11 +40,13 @@ namespace UnityEngine {
                 for(Type t = o.GetType(); t != typeof(object); t = t.BaseType) {
                     foreach(FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) f.SetValue(o, Remap(f.GetValue(o), map));
                 }
-                if(o is GameObject g) GameObject.all.Add(g);
+                if(o is GameObject g) {
+                    g.prefab = false;
+                    GameObject.all.Add(g);
+                }
             }
             GameObject copy = (GameObject)map[original];
             copy.name = name;
-            copy.prefab = false;
             copy.transform.p = null;
             foreach(MonoBehaviour b in map.Values.OfType<MonoBehaviour>()) {
                 b.started = false;
