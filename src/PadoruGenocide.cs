@@ -200,7 +200,7 @@ namespace PadoruGenocide {
             Destroy(main.transform.Find("CameraPivot").gameObject);
             Destroy(main.transform.Find("AimOrigin").gameObject);
             string resourceName = "PadoruBody";
-            GameObject resource = Assets.MainAssetBundle.LoadAsset<GameObject>(resourceName);
+            GameObject resource = PrefabAPI.InstantiateClone(Assets.MainAssetBundle.LoadAsset<GameObject>(resourceName),resourceName,false);
             return resource;
         }
         internal void CreatePadoruPrefab() {

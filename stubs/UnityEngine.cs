@@ -41,7 +41,7 @@ namespace UnityEngine {
                     foreach(FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) f.SetValue(o, Remap(f.GetValue(o), map));
                 }
                 if(o is GameObject g) {
-                    g.prefab = false;
+                    g.prefab = g.asset = false;
                     GameObject.all.Add(g);
                 }
             }
@@ -95,7 +95,7 @@ namespace UnityEngine {
     public class GameObject : Object {
         internal static List<GameObject> all = new List<GameObject>();
         internal List<Component> comps = new List<Component>();
-        internal bool prefab, activeSelf = true;
+        internal bool prefab, asset, activeSelf = true;
         public Transform transform;
         public int layer;
 
@@ -167,6 +167,13 @@ namespace UnityEngine {
         public Transform parent {
             get => p;
             set {
+                Transform root = this;
+                for(; root.p != null; root = root.p) { }
+                // As in the engine, a transform inside a loaded asset keeps its parent.
+                if(root.gameObject.asset) {
+                    Console.Error.WriteLine($"{name} lies in a prefab asset: its parent can't be set");
+                    return;
+                }
                 Vector3 pos = position, scale = lossyScale;
                 Quaternion rot = rotation;
                 p?.children.Remove(this);
@@ -308,7 +315,7 @@ namespace UnityEngine {
                 string[] path = w[1].Split('/');
                 var g = new GameObject(path.Last());
                 if(path.Length == 1) {
-                    g.prefab = true;
+                    g.prefab = g.asset = true;
                     bundle.assets.Add(g);
                 } else {
                     Transform t = bundle.LoadAsset<GameObject>(path[0]).transform;
@@ -327,7 +334,7 @@ namespace UnityEngine {
         public static Dictionary<string, Object> content = new Dictionary<string, Object>();
         public static T Load<T>(string path) where T : Object {
             content.TryGetValue(path, out Object o);
-            if(o is GameObject g) g.prefab = true;
+            if(o is GameObject g) g.prefab = g.asset = true;
             return o as T;
         }
         public static T[] LoadAll<T>(string path) where T : Object => content.Keys.Where(k => k.StartsWith(path + "/")).Select(Load<T>).ToArray();

@@ -35,6 +35,7 @@ public class PadoruTests {
         Assert.Equal(1.45f, model.localScale.y);
         Assert.Equal(-0.81f, Padoru.padoruPrefab.transform.localPosition.y);
         Assert.NotNull(model.GetComponentInChildren<SphereCollider>().GetComponent<Rigidbody>());
+        Assert.Null(Assets.MainAssetBundle.LoadAsset<GameObject>("PadoruBody").GetComponent<CharacterModel>());
         Assert.Equal("transparentMat", Padoru.m.name);
         Assert.Equal((7f, false, false), (Padoru.padoruPersistenceTime.Value, Padoru.cursedWorms.Value, Padoru.displayBaseRenderer.Value));
         string text = File.ReadAllText(config);
