@@ -103,7 +103,7 @@ public static class Host {
         Start();
         Console.WriteLine($"Settings: Padoru Persistence time = {Padoru.padoruPersistenceTime.Value}, Improved Magma Worm = {Padoru.cursedWorms.Value}, Display renderers below padoru = {Padoru.displayBaseRenderer.Value}");
         Transform model = Padoru.padoruPrefab.transform.Find("PadoruBody");
-        Console.WriteLine($"Figure prefab {Padoru.padoruPrefab.name}: model {model.name}, scale {model.localScale}, offset {Padoru.padoruPrefab.transform.localPosition}; material {Padoru.m.name}");
+        Console.WriteLine($"Figure prefab {Padoru.padoruPrefab.name}: model {model.name}, scale {model.localScale}, offset {Padoru.padoruPrefab.transform.localPosition}; material {Padoru.transparentMaterial.name}");
 
         CharacterBody player = Spawn("CommandoBody", Vector3.zero);
         CharacterBody[] foes = (args.Length > 0 ? args : enemies).Select((n, i) => Spawn(n, new Vector3(6f * (i + 1), 0f, 0f))).ToArray();

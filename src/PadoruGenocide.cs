@@ -23,7 +23,7 @@ namespace PadoruGenocide {
     public partial class Padoru : BaseUnityPlugin {
         public static GameObject padoruPrefab;
         public static AssetBundle asset_bundle;
-        public static Material m;
+        public static Material transparentMaterial;
 
         /**
          * CONFIG STUFF
@@ -59,7 +59,7 @@ namespace PadoruGenocide {
             Assets.PopulateAssets();
             CreatePadoruPrefab();
             // The bundle must be loaded before this line and before CreatePadoruPrefab.
-            m = Assets.MainAssetBundle.LoadAsset<Material>("transparentMat");
+            transparentMaterial = Assets.MainAssetBundle.LoadAsset<Material>("transparentMat");
             Hook();
         }
 
@@ -165,7 +165,7 @@ namespace PadoruGenocide {
                     }else {
                         // Hidden enemies draw their renderers with the transparent material and no
                         // overlays.
-                        orig.Invoke(self,renderer, m, false);
+                        orig.Invoke(self,renderer, transparentMaterial, false);
                         if(self.body.isElite) {
                             padoruController.isDefaultPadoruMaterial = false;
                             foreach(Material material in renderer.sharedMaterials){

@@ -36,7 +36,7 @@ public class PadoruTests {
         Assert.Equal(-0.81f, Padoru.padoruPrefab.transform.localPosition.y);
         Assert.NotNull(model.GetComponentInChildren<SphereCollider>().GetComponent<Rigidbody>());
         Assert.Null(Assets.MainAssetBundle.LoadAsset<GameObject>("PadoruBody").GetComponent<CharacterModel>());
-        Assert.Equal("transparentMat", Padoru.m.name);
+        Assert.Equal("transparentMat", Padoru.transparentMaterial.name);
         Assert.Equal((7f, false, false), (Padoru.padoruPersistenceTime.Value, Padoru.cursedWorms.Value, Padoru.displayBaseRenderer.Value));
         string text = File.ReadAllText(config);
         Assert.Contains("[Debug Settings]\n\n## Helps to see how the padoru overlaps with the actual hitbox\n# Default value: False\nDisplay renderers below padoru = False", text);
@@ -113,7 +113,7 @@ public class PadoruTests {
     [Fact]
     public void EnemiesDrawTransparentWhilePlayersDrawTheirOwn() {
         CharacterBody enemy = Shown("LemurianBody"), player = Shown("CommandoBody");
-        Assert.All(Renderers(enemy), r => Assert.Equal(new[] { Padoru.m }, r.sharedMaterials));
+        Assert.All(Renderers(enemy), r => Assert.Equal(new[] { Padoru.transparentMaterial }, r.sharedMaterials));
         Assert.All(Renderers(player), r => Assert.Equal("matCommandoBody", r.material.name));
     }
 
@@ -127,7 +127,7 @@ public class PadoruTests {
         body.GetComponentInChildren<CharacterModel>().EnableItemDisplay((ItemIndex)3);
         Frames(2);
         Assert.Contains(overlay.material, Figure(body).GetComponentInChildren<Renderer>().sharedMaterials);
-        Assert.All(Renderers(body), r => Assert.Equal(new[] { Padoru.m }, r.sharedMaterials));
+        Assert.All(Renderers(body), r => Assert.Equal(new[] { Padoru.transparentMaterial }, r.sharedMaterials));
         Assert.Equal(Figure(body).transform.position, body.burnEffect.transform.position);
         Assert.Equal((ItemIndex)3, body.GetComponentInChildren<CharacterModel>().enabledItemDisplays.Single());
     }
