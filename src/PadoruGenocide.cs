@@ -625,11 +625,11 @@ namespace PadoruGenocide {
             // A random horizontal direction over roughly one full turn, plus an upward impulse of
             // 5 to 20, makes the death hop vary from enemy to enemy.
             float angle = UnityEngine.Random.Range(0f,6.28f);
-            Vector3 position = Vector3.forward * (float)System.Math.Sin(angle) + Vector3.right * (float)System.Math.Cos(angle);
+            Vector3 direction = Vector3.forward * (float)System.Math.Sin(angle) + Vector3.right * (float)System.Math.Cos(angle);
             float force = UnityEngine.Random.Range(0f,12f);
             float yForce = UnityEngine.Random.Range(5f,20f);
 
-            Vector3 execForce = position * force + Vector3.up * yForce;
+            Vector3 execForce = direction * force + Vector3.up * yForce;
 
             ball.GetComponentInChildren<Rigidbody>().AddForce(execForce,ForceMode.Impulse);
         }
