@@ -323,18 +323,18 @@ namespace PadoruGenocide {
         public static AssetBundle MainAssetBundle = null;
         public static void PopulateAssets() {
             if (MainAssetBundle == null) {
-                using (Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PadoruGenocide.padorubundle"))
+                using (Stream bundleStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PadoruGenocide.padorubundle"))
                 {
-                    MainAssetBundle = AssetBundle.LoadFromStream(manifestResourceStream);
+                    MainAssetBundle = AssetBundle.LoadFromStream(bundleStream);
                 }
             }
 
             // The sound bank is added on every call, even when the asset bundle is already loaded.
-            using (Stream manifestResourceStream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream("PadoruGenocide.PadoruSoundbank.bnk"))
+            using (Stream soundbankStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PadoruGenocide.PadoruSoundbank.bnk"))
             {
-                byte[] array = new byte[manifestResourceStream2.Length];
-                manifestResourceStream2.Read(array, 0, array.Length);
-                R2API.SoundAPI.SoundBanks.Add(array);
+                byte[] soundbank = new byte[soundbankStream.Length];
+                soundbankStream.Read(soundbank, 0, soundbank.Length);
+                R2API.SoundAPI.SoundBanks.Add(soundbank);
             }
         }
     }
