@@ -78,8 +78,7 @@ namespace PadoruGenocide {
         }
         private void WormBodyPositions2_UpdateBones(On.RoR2.WormBodyPositions2.orig_UpdateBones orig, RoR2.WormBodyPositions2 self) {
             orig.Invoke(self);
-            Transform[] bones = self.bones;
-            foreach(Transform bone in bones) {
+            foreach(Transform bone in self.bones) {
                 // Checking for an existing child controller keeps the figure count at one per
                 // bone, since this runs on every bone update.
                 PadoruDeathController deathController = bone.GetComponentInChildren<PadoruDeathController>();
@@ -200,8 +199,7 @@ namespace PadoruGenocide {
             Destroy(main.transform.Find("CameraPivot").gameObject);
             Destroy(main.transform.Find("AimOrigin").gameObject);
             string resourceName = "PadoruBody";
-            GameObject resource = PrefabAPI.InstantiateClone(Assets.MainAssetBundle.LoadAsset<GameObject>(resourceName),resourceName,false);
-            return resource;
+            return PrefabAPI.InstantiateClone(Assets.MainAssetBundle.LoadAsset<GameObject>(resourceName),resourceName,false);
         }
         internal void CreatePadoruPrefab() {
             float padoruScale = 1.45f;
