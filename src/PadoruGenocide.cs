@@ -214,7 +214,7 @@ namespace PadoruGenocide {
             // This lowers the model base so the model sits at ground level under the body origin.
             modelBase.transform.localPosition = new Vector3(0f, -0.81f, 0f);
             modelBase.transform.localRotation = Quaternion.identity;
-            modelBase.transform.localScale = new Vector3(1f,1f,1f);
+            modelBase.transform.localScale = Vector3.one;
 
             Transform model = displayPrefab.transform;
             model.parent = modelBase.transform;
